@@ -1,18 +1,25 @@
 // Stand-in for the Kactus application server KCoEscalWCF, which can't be had: it hosts the contract
-// IKCoEscalWCF over net.tcp under Mono and computes every answer from what it is sent, on one
-// in-memory SQLite database. Its sign-in lets in any non-empty user and password.
+// IKCoEscalWCF over net.tcp with TLS (its own certificate for localhost, localhost.pfx) under Mono and
+// computes every answer from what it is sent, on one in-memory SQLite database. Its sign-in lets in any
+// non-empty user and password.
 // Usage: mono KCoEscalWCF.exe [port=8523] [idle seconds=600]
 using KCoEscalBD.ServiceReference;
 using Mono.Data.Sqlite;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Runtime.Serialization;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 
 namespace KCoEscalWCF
@@ -31,8 +38,14 @@ namespace KCoEscalWCF
             g_conexion.Open();
             Leer("create table PROGRAMAS(CODIGO, RUTA); create table SALIDAS(PROGRAMA, USUARIO, EMPRESA, FECHA); create table RMT(ID integer primary key, USUARIO, DATOS)");
             string pStDireccion = "net.tcp://localhost:" + pStPuerto + "/KCoEscalWCF";
+            // Mono no sabe subir net.tcp a TLS: el servicio escucha en claro solo en un puerto interno de
+            // loopback y Main atiende el puerto publico con TLS (ver Atender)
+            TcpListener pEscucha = new TcpListener(IPAddress.Loopback, 0);
+            pEscucha.Start();
+            int pPuertoInterno = ((IPEndPoint)pEscucha.LocalEndpoint).Port;
+            pEscucha.Stop();
             ServiceHost pHost = new ServiceHost(typeof(KCoEscalWCF));
-            pHost.AddServiceEndpoint(typeof(IKCoEscalWCF), new NetTcpBinding(SecurityMode.None), pStDireccion);
+            pHost.AddServiceEndpoint(typeof(IKCoEscalWCF), new NetTcpBinding(SecurityMode.None), pStDireccion, new Uri("net.tcp://" + IPAddress.Loopback + ":" + pPuertoInterno + "/KCoEscalWCF"));
             foreach (OperationDescription pOperacion in pHost.Description.Endpoints[0].Contract.Operations)
             {
                 pOperacion.Behaviors.Remove<DataContractSerializerOperationBehavior>();
@@ -40,8 +53,80 @@ namespace KCoEscalWCF
             }
             pHost.Description.Behaviors.Add(new Despachador(pSegundos * 1000));
             pHost.Open();
+            X509Certificate2 pCertificado = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "localhost.pfx"), "");
+            pEscucha = new TcpListener(IPAddress.Any, int.Parse(pStPuerto));
+            pEscucha.Start();
             Console.WriteLine("KCoEscalWCF escuchando en " + pStDireccion);
-            Thread.Sleep(Timeout.Infinite);
+            while (true)
+            {
+                TcpClient pCliente = pEscucha.AcceptTcpClient();
+                new Thread(() => Atender(pCliente, pPuertoInterno, pCertificado)).Start();
+            }
+        }
+
+        // Lee el preambulo net.tcp de pCliente hasta su pedido de TLS (registro 0x09), lo acepta (0x0A), se
+        // autentica con pCertificado y pasa la conexion descifrada, con el preambulo leido, al puerto interno.
+        // Un cliente que no pide TLS (o llega al fin del preambulo, 0x0C) no se atiende.
+        static void Atender(TcpClient pCliente, int pPuertoInterno, X509Certificate2 pCertificado)
+        {
+            using (TcpClient pServicio = new TcpClient())
+            {
+                try
+                {
+                    Stream pEntrada = pCliente.GetStream();
+                    MemoryStream pPreambulo = new MemoryStream();
+                    int pRegistro;
+                    while ((pRegistro = pEntrada.ReadByte()) != 0x09)
+                    {
+                        if (pRegistro < 0 || pRegistro > 0x04)
+                        {
+                            return;
+                        }
+                        pPreambulo.WriteByte((byte)pRegistro);
+                        // version: 2 bytes; modo y codificacion conocida: 1; via y codificacion extendida: largo y texto
+                        int pLargo = pRegistro == 0x00 ? 2 : pRegistro == 0x01 || pRegistro == 0x03 ? 1 : Largo(pEntrada, pPreambulo);
+                        for (int i = 0; i < pLargo; i++)
+                        {
+                            pPreambulo.WriteByte((byte)pEntrada.ReadByte());
+                        }
+                    }
+                    int pLargoPedido = Largo(pEntrada, new MemoryStream());
+                    for (int i = 0; i < pLargoPedido; i++)
+                    {
+                        pEntrada.ReadByte();
+                    }
+                    pEntrada.WriteByte(0x0A);
+                    SslStream pSeguro = new SslStream(pEntrada);
+                    pSeguro.AuthenticateAsServer(pCertificado);
+                    pServicio.Connect(IPAddress.Loopback, pPuertoInterno);
+                    Stream pSalida = pServicio.GetStream();
+                    pSalida.Write(pPreambulo.ToArray(), 0, (int)pPreambulo.Length);
+                    Task.WaitAny(pSeguro.CopyToAsync(pSalida), pSalida.CopyToAsync(pSeguro));
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    pCliente.Close();
+                }
+            }
+        }
+
+        // Lee un entero de 7 bits por byte de pEntrada, copiando sus bytes en pCopia
+        static int Largo(Stream pEntrada, Stream pCopia)
+        {
+            int pLargo = 0;
+            for (int pDesplazamiento = 0; ; pDesplazamiento += 7)
+            {
+                int pByte = pEntrada.ReadByte();
+                pCopia.WriteByte((byte)pByte);
+                pLargo |= (pByte & 0x7F) << pDesplazamiento;
+                if (pByte < 0x80)
+                {
+                    return pLargo;
+                }
+            }
         }
 
         // Ejecuta pStSql con pValores en sus ?: las filas (a lo sumo pCount si pCount >= 0), o [filas afectadas]

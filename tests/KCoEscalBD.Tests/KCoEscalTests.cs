@@ -4,12 +4,13 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Xunit;
 
 namespace KCoEscalBD.Tests
 {
-    // Arranca stubs/KCoEscalWCF con mono en un puerto libre y una inactividad corta
+    // Arranca stubs/KCoEscalWCF con mono en un puerto libre y una inactividad corta, confiando en su certificado
     public class ServidorFixture : IDisposable
     {
         public const int g_segundosInactivo = 4;
@@ -22,7 +23,14 @@ namespace KCoEscalBD.Tests
             pLibre.Start();
             g_puerto = ((IPEndPoint)pLibre.LocalEndpoint).Port.ToString();
             pLibre.Stop();
-            string pStExe = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/KCoEscalWCF/bin/KCoEscalWCF.exe");
+            string pStStubs = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/KCoEscalWCF/");
+            // El cliente solo acepta un servidor de certificado confiable: el usuario confia en el del stand-in
+            using (X509Store pAlmacen = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                pAlmacen.Open(OpenFlags.ReadWrite);
+                pAlmacen.Add(X509CertificateLoader.LoadCertificateFromFile(pStStubs + "localhost.crt"));
+            }
+            string pStExe = pStStubs + "bin/KCoEscalWCF.exe";
             g_proceso = Process.Start(new ProcessStartInfo("mono", pStExe + " " + g_puerto + " " + g_segundosInactivo) { RedirectStandardOutput = true });
             g_proceso.StandardOutput.ReadLine();
         }

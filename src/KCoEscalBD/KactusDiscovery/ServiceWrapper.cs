@@ -2,7 +2,8 @@ using System.ServiceModel;
 
 namespace KactusDiscovery
 {
-    // Canal WCF del contrato T en net.tcp://{valueA}:{valueB}/{nombre de T sin la I inicial}
+    // Canal WCF del contrato T en net.tcp://{valueA}:{valueB}/{nombre de T sin la I inicial}, cifrado con TLS:
+    // el servidor se autentica con un certificado de confianza emitido para valueA
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
@@ -10,7 +11,9 @@ namespace KactusDiscovery
         public ServiceWrapper(string valueA, string valueB)
         {
             EndpointAddress pDireccion = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name.Substring(1));
-            Channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), pDireccion).CreateChannel();
+            NetTcpBinding pBinding = new NetTcpBinding(SecurityMode.Transport);
+            pBinding.Security.Transport.ClientCredentialType = TcpClientCredentialType.None;
+            Channel = new ChannelFactory<T>(pBinding, pDireccion).CreateChannel();
         }
     }
 }
