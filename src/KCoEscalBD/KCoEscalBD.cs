@@ -17,8 +17,8 @@ namespace KCoEscalBD
         private object g_data_in=null;
         private object g_data_out=null;
         private string g_Txterror = null;
-        private string g_valueA = null;
-        private string g_valueB=null;
+        private string g_Servidor = null;
+        private string g_Puerto=null;
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         public KCoEscal()
         {
@@ -27,7 +27,7 @@ namespace KCoEscalBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_Servidor, g_Puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -36,8 +36,8 @@ namespace KCoEscalBD
 
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_Servidor = valueA;
+            g_Puerto = valueB;
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKCoEscalWCF>(valueA, valueB).Channel;
         }
 
