@@ -338,9 +338,9 @@ namespace KCoEscalBD
             }
             try
             {
-                object[] pDataOut;
-                Int32 pRet = com.Generic(pDataINReal, out pDataOut);
-                pDataOUT = pDataOut;
+                object[] pDataOUTReal;
+                Int32 pRet = com.Generic(pDataINReal, out pDataOUTReal);
+                pDataOUT = pDataOUTReal;
                 return pRet;
             }
             catch (FaultException ex)
@@ -370,8 +370,7 @@ namespace KCoEscalBD
         {
             try
             {
-                DateTime pRet = com.BuscarFechaServidor();
-                return pRet;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -420,9 +419,9 @@ namespace KCoEscalBD
             try
             {
                 object[] pArrProgramaObject = (object[])pArrPrograma;
-                object[] pDataOut;
-                com.BuscarPathProgramaArreglo(pArrProgramaObject, pStParams, pStTipUsua, pStCodUsua, out pDataOut);
-                pDataOUT = pDataOut;
+                object[] pDataOUTReal;
+                com.BuscarPathProgramaArreglo(pArrProgramaObject, pStParams, pStTipUsua, pStCodUsua, out pDataOUTReal);
+                pDataOUT = pDataOUTReal;
             }
             catch (FaultException ex)
             {
@@ -447,8 +446,7 @@ namespace KCoEscalBD
             try
             {
                 object[] pDataINReal = (object[])pDataIN;
-                Int32 pRet = com.GenerarRMT(pDataINReal);
-                return pRet;
+                return com.GenerarRMT(pDataINReal);
             }
             catch (FaultException ex)
             {
