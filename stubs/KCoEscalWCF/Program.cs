@@ -36,7 +36,7 @@ namespace KCoEscalWCF
             string pStPuerto = args.Length > 0 ? args[0] : "8523";
             int pSegundos = args.Length > 1 ? int.Parse(args[1]) : 600;
             g_conexion.Open();
-            Leer("create table PROGRAMAS(CODIGO, RUTA); create table SALIDAS(PROGRAMA, USUARIO, EMPRESA, FECHA); create table RMT(ID integer primary key, USUARIO, DATOS)");
+            Ejecutar("create table PROGRAMAS(CODIGO, RUTA); create table SALIDAS(PROGRAMA, USUARIO, EMPRESA, FECHA); create table RMT(ID integer primary key, USUARIO, DATOS)");
             string pStDireccion = "net.tcp://localhost:" + pStPuerto + "/KCoEscalWCF";
             // Mono no sabe subir net.tcp a TLS: el servicio escucha en claro solo en un puerto interno de
             // loopback y Main atiende el puerto publico con TLS (ver Atender)
@@ -130,7 +130,7 @@ namespace KCoEscalWCF
         }
 
         // Ejecuta pStSql con pValores en sus ?: las filas (a lo sumo pCount si pCount >= 0), o [filas afectadas]
-        static object[] Leer(string pStSql, object[] pValores = null, int pCount = -1)
+        static object[] Ejecutar(string pStSql, object[] pValores = null, int pCount = -1)
         {
             lock (g_conexion)
             {
@@ -205,7 +205,7 @@ namespace KCoEscalWCF
             pStError = "";
             try
             {
-                pDataOUT = Leer((string)pDataIN[0], pDataIN.Skip(1).ToArray());
+                pDataOUT = Ejecutar((string)pDataIN[0], pDataIN.Skip(1).ToArray());
                 return 0;
             }
             catch (SqliteException ex)
@@ -226,26 +226,26 @@ namespace KCoEscalWCF
         public void ActualizarSalidas(string pStCodProg)
         {
             Ingresado();
-            Leer("insert into SALIDAS values (?, ?, ?, ?)", new object[] { pStCodProg, g_usuario, g_empresa, DateTime.Now });
+            Ejecutar("insert into SALIDAS values (?, ?, ?, ?)", new object[] { pStCodProg, g_usuario, g_empresa, DateTime.Now });
         }
 
         public void BuscarPathProgramaArreglo(object[] pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object[] pDataOUT)
         {
             Ingresado();
-            pDataOUT = pArrPrograma.Select(c => Leer("select RUTA from PROGRAMAS where CODIGO = ?", new[] { c }).Select(f => ((object[])f)[0]).FirstOrDefault() ?? "").ToArray();
+            pDataOUT = pArrPrograma.Select(c => Ejecutar("select RUTA from PROGRAMAS where CODIGO = ?", new[] { c }).Select(f => ((object[])f)[0]).FirstOrDefault() ?? "").ToArray();
         }
 
         public int GenerarRMT(object[] pDataIN)
         {
             Ingresado();
-            object[] pFila = (object[])Leer("insert into RMT(USUARIO, DATOS) values (?, ?); select last_insert_rowid()", new object[] { g_usuario, string.Join("|", pDataIN) })[0];
+            object[] pFila = (object[])Ejecutar("insert into RMT(USUARIO, DATOS) values (?, ?); select last_insert_rowid()", new object[] { g_usuario, string.Join("|", pDataIN) })[0];
             return Convert.ToInt32(pFila[0]);
         }
 
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)
         {
             Ingresado();
-            object[] pFilas = Leer(string.IsNullOrEmpty(CommandText) ? "select * from " + ProviderName : CommandText, Params, Count);
+            object[] pFilas = Ejecutar(string.IsNullOrEmpty(CommandText) ? "select * from " + ProviderName : CommandText, Params, Count);
             RecsOut = pFilas.Length;
             return pFilas;
         }
@@ -260,7 +260,7 @@ namespace KCoEscalWCF
                 try
                 {
                     object[] pValores = Valores(pFila);
-                    Leer("insert into " + ProviderName + " values (" + string.Join(", ", pValores.Select(v => "?")) + ")", pValores);
+                    Ejecutar("insert into " + ProviderName + " values (" + string.Join(", ", pValores.Select(v => "?")) + ")", pValores);
                 }
                 catch (SqliteException ex)
                 {
@@ -278,13 +278,13 @@ namespace KCoEscalWCF
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
         {
             Ingresado();
-            Leer(CommandText, Valores(Params));
+            Ejecutar(CommandText, Valores(Params));
         }
 
         public object AS_GetProviderNames()
         {
             Ingresado();
-            return string.Join(",", Leer("select name from sqlite_master where type = 'table' order by name").Select(f => ((object[])f)[0]));
+            return string.Join(",", Ejecutar("select name from sqlite_master where type = 'table' order by name").Select(f => ((object[])f)[0]));
         }
 
         static string[] Columnas(string ProviderName)
@@ -308,7 +308,7 @@ namespace KCoEscalWCF
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
             Ingresado();
-            object[] pFilas = Leer("select * from " + ProviderName + " where " + Columnas(ProviderName)[0] + " = ?", new[] { Valores(Row)[0] }, 1);
+            object[] pFilas = Ejecutar("select * from " + ProviderName + " where " + Columnas(ProviderName)[0] + " = ?", new[] { Valores(Row)[0] }, 1);
             return pFilas.FirstOrDefault();
         }
 
